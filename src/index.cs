@@ -1,0 +1,788 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using Photon.Voice.Unity;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace MandrakeKing;
+
+internal sealed class PanelHost : MonoBehaviour
+{
+    public ModPanelBase Panel { get; set; }
+
+    public static PanelHost Instance { get; private set; }
+
+    public Func<KeyCode> ToggleKey { get; set; } = () => KeyCode.F2;
+
+    public Action<string> LogError { get; set; } = delegate (string msg)
+    {
+        Debug.LogError("[曼德拉草之王面板] " + msg);
+    };
+
+    public static bool CapturingKey
+    {
+        get
+        {
+            if (Instance != null && Instance.Panel != null)
+            {
+                return Instance.Panel.IsCapturingKey;
+            }
+
+            return false;
+        }
+    }
+
+    private void Awake()
+    {
+        // The last host to wake becomes the instance.
+        Instance = this;
+    }
+
+    private void Update()
+    {
+        if (Panel == null)
+        {
+            return;
+        }
+
+        try
+        {
+            // A null key delegate or KeyCode.None means no hotkey, so the panel cannot be toggled
+            // from here.
+            if (Pressed(ToggleKey?.Invoke() ?? KeyCode.None))
+            {
+                Panel.Toggle();
+            }
+        }
+        catch (Exception ex)
+        {
+            LogError?.Invoke("按键处理异常：" + ex.Message);
+        }
+
+        // Tick runs even when toggling threw, and its own exceptions are not caught here.
+        Panel.Tick();
+    }
+
+    private static bool Pressed(KeyCode key)
+    {
+        if (key != KeyCode.None)
+        {
+            return Input.GetKeyDown(key);
+        }
+
+        return false;
+    }
+
+    private void OnGUI()
+    {
+        // OnGUI runs several times per frame for layout and repaint, so a failing Draw logs once
+        // per event.
+        try
+        {
+            Panel?.Draw();
+        }
+        catch (Exception arg)
+        {
+            // The full exception, with stack, is logged here. The key handler logs only the
+            // message.
+            LogError?.Invoke($"绘制面板异常：{arg}");
+        }
+    }
+
+    private void OnDestroy()
+    {
+        Panel?.Close();
+        // Only clear the instance if it is still this host, so a newer host stays registered.
+        if (Instance == this)
+        {
+            Instance = null;
+        }
+    }
+}
+
+internal static class PanelTheme
+{
+    public static readonly Color ColWindow = Hex(1382172, 0.97f);
+
+    public static readonly Color ColWindowEdge = Hex(3817552);
+
+    public static readonly Color ColTitleBar = Hex(2172206);
+
+    public static readonly Color ColNavBg = Hex(1711396, 0.9f);
+
+    public static readonly Color ColCard = Hex(1974826, 0.92f);
+
+    public static readonly Color ColCardEdge = Hex(3027775);
+
+    public static readonly Color ColBtn = Hex(2567222);
+
+    public static readonly Color ColBtnHover = Hex(3357255);
+
+    public static readonly Color ColBtnActive = Hex(4278874);
+
+    public static readonly Color ColBtnEdge = Hex(4015187);
+
+    public static readonly Color ColPrimary = Hex(12092971);
+
+    public static readonly Color ColPrimaryHover = Hex(14262835);
+
+    public static readonly Color ColDanger = Hex(9321018);
+
+    public static readonly Color ColDangerHover = Hex(11356489);
+
+    public static readonly Color ColSelected = Hex(3095118);
+
+    public static readonly Color ColSelectedEdge = Hex(5927065);
+
+    public static readonly Color ColField = Hex(1053464);
+
+    public static readonly Color ColFieldEdge = Hex(4344411);
+
+    public static readonly Color TxtMain = Hex(15264495);
+
+    public static readonly Color TxtSub = Hex(10989243);
+
+    public static readonly Color TxtWeak = Hex(7962766);
+
+    public static readonly Color TxtAccent = Hex(16763213);
+
+    public static readonly Color TxtOk = Hex(7657114);
+
+    public static readonly Color TxtWarn = Hex(15902298);
+
+    public static readonly Color TxtBad = Hex(15428459);
+
+    private static bool _built;
+
+    private static Font _cachedFont;
+
+    private static bool _fontResolved;
+
+    private static readonly string[] FontCandidates = new string[10] { "Microsoft YaHei UI", "Microsoft YaHei", "微软雅黑", "Noto Sans SC", "Source Han Sans SC", "PingFang SC", "SimHei", "黑体", "SimSun", "宋体" };
+
+    public static GUIStyle Window { get; private set; }
+
+    public static GUIStyle TitleBar { get; private set; }
+
+    public static GUIStyle TitleText { get; private set; }
+
+    public static GUIStyle TitleNote { get; private set; }
+
+    public static GUIStyle NavBg { get; private set; }
+
+    public static GUIStyle NavItem { get; private set; }
+
+    public static GUIStyle NavItemOn { get; private set; }
+
+    public static GUIStyle Card { get; private set; }
+
+    public static GUIStyle CardTitle { get; private set; }
+
+    public static GUIStyle Label { get; private set; }
+
+    public static GUIStyle Sub { get; private set; }
+
+    public static GUIStyle Hint { get; private set; }
+
+    public static GUIStyle Value { get; private set; }
+
+    public static GUIStyle Button { get; private set; }
+
+    public static GUIStyle ButtonPrimary { get; private set; }
+
+    public static GUIStyle ButtonDanger { get; private set; }
+
+    public static GUIStyle Mini { get; private set; }
+
+    public static GUIStyle Chip { get; private set; }
+
+    public static GUIStyle ChipOn { get; private set; }
+
+    public static GUIStyle Row { get; private set; }
+
+    public static GUIStyle RowOn { get; private set; }
+
+    public static GUIStyle Field { get; private set; }
+
+    public static GUIStyle Toggle { get; private set; }
+
+    public static GUIStyle Divider { get; private set; }
+
+    public static GUIStyle Scroll { get; private set; }
+
+    public static GUIStyle OnVideoLabel { get; private set; }
+
+    public static GUIStyle Border { get; private set; }
+
+    public static GUIStyle SliderTrack { get; private set; }
+
+    public static GUIStyle SliderThumb { get; private set; }
+
+    public static bool UseSystemFont { get; set; } = true;
+
+    public static string FontName { get; private set; } = "(Unity 内置)";
+
+    public static Action<string> Log { get; set; } = delegate (string msg)
+    {
+        PluginInfo.Log(msg);
+    };
+
+    public static void Invalidate()
+    {
+        _built = false;
+    }
+
+    private static Color Hex(int rgb, float a = 1f)
+    {
+        // Unpacks 0xRRGGBB. For example, 0x336699 gives r=0.2, g=0.4, b=0.6.
+        return new Color(((rgb >> 16) & 0xFF) / 255f, ((rgb >> 8) & 0xFF) / 255f, (rgb & 0xFF) / 255f, a);
+    }
+
+    public static void EnsureBuilt()
+    {
+        // Rebuilds after Invalidate, or when Unity has destroyed the window texture and it
+        // compares equal to null. GUI.skin is read below, so this has to run inside OnGUI.
+        if (_built && Window != null && (Object)Window.normal.background != (Object)null)
+        {
+            return;
+        }
+
+        _built = true;
+        Font val = ResolveFont();
+        Window = Solid(ColWindow, ColWindowEdge, 10, 1);
+        Window.padding = new RectOffset(0, 0, 0, 0);
+        Window.overflow = new RectOffset(0, 0, 0, 0);
+        TitleBar = Solid(ColTitleBar, ColTitleBar, 10, 0);
+        TitleBar.padding = new RectOffset(12, 12, 0, 0);
+        TitleText = Text(val, 14, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
+        TitleNote = Text(val, 10, FontStyle.Normal, TxtWeak, TextAnchor.MiddleLeft);
+        Label = Text(val, 13, FontStyle.Normal, TxtMain, TextAnchor.MiddleLeft, wrap: true);
+        Sub = Text(val, 12, FontStyle.Normal, TxtSub, TextAnchor.MiddleLeft, wrap: true);
+        Hint = Text(val, 11, FontStyle.Normal, TxtWeak, TextAnchor.UpperLeft, wrap: true);
+        Value = Text(val, 13, FontStyle.Bold, TxtAccent, TextAnchor.MiddleLeft, wrap: true);
+        CardTitle = Text(val, 13, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
+        NavBg = Solid(ColNavBg, ColNavBg, 0, 0);
+        NavBg.padding = new RectOffset(6, 6, 8, 8);
+        // Nav background colour with zero alpha, so an unselected item shows the nav panel through
+        // it until hovered.
+        NavItem = Clickable(val, 13, new Color(ColNavBg.r, ColNavBg.g, ColNavBg.b, 0f), ColBtnHover, ColSelected, TxtSub, TxtMain, 6, 0);
+        NavItem.alignment = TextAnchor.MiddleLeft;
+        NavItem.padding = new RectOffset(10, 6, 0, 0);
+        NavItem.margin = new RectOffset(0, 0, 1, 1);
+        NavItemOn = Clickable(val, 13, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 6, 1, ColSelectedEdge);
+        NavItemOn.fontStyle = FontStyle.Bold;
+        NavItemOn.alignment = TextAnchor.MiddleLeft;
+        NavItemOn.padding = new RectOffset(10, 6, 0, 0);
+        NavItemOn.margin = new RectOffset(0, 0, 1, 1);
+        Card = Solid(ColCard, ColCardEdge, 8, 1);
+        Card.padding = new RectOffset(10, 10, 8, 9);
+        Card.margin = new RectOffset(0, 0, 3, 5);
+        Button = Clickable(val, 12, ColBtn, ColBtnHover, ColBtnActive, TxtMain, Color.white, 6, 1, ColBtnEdge);
+        ButtonPrimary = Clickable(val, 12, ColPrimary, ColPrimaryHover, ColPrimaryHover, Hex(1774600), Color.white, 6, 0);
+        ButtonPrimary.fontStyle = FontStyle.Bold;
+        ButtonDanger = Clickable(val, 12, ColDanger, ColDangerHover, ColDangerHover, Hex(16771561), Color.white, 6, 0);
+        Mini = Clickable(val, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 5, 1, ColBtnEdge);
+        Mini.padding = new RectOffset(4, 4, 0, 0);
+        Chip = Clickable(val, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 9, 1, ColBtnEdge);
+        Chip.padding = new RectOffset(6, 6, 2, 2);
+        ChipOn = Clickable(val, 11, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 9, 1, ColSelectedEdge);
+        ChipOn.fontStyle = FontStyle.Bold;
+        ChipOn.padding = new RectOffset(6, 6, 2, 2);
+        Row = Clickable(val, 12, Hex(1777446, 0.55f), ColBtnHover, ColBtnActive, TxtMain, Color.white, 5, 0);
+        Row.alignment = TextAnchor.MiddleLeft;
+        Row.padding = new RectOffset(8, 8, 0, 0);
+        Row.margin = new RectOffset(0, 0, 1, 1);
+        RowOn = Clickable(val, 12, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 5, 1, ColSelectedEdge);
+        RowOn.fontStyle = FontStyle.Bold;
+        RowOn.alignment = TextAnchor.MiddleLeft;
+        RowOn.padding = new RectOffset(8, 8, 0, 0);
+        RowOn.margin = new RectOffset(0, 0, 1, 1);
+        Field = new GUIStyle(GUI.skin.textField);
+        ApplyBg(Field, Nine(ColField, ColFieldEdge, 5, 1), 6);
+        Field.normal.textColor = TxtMain;
+        Field.focused.textColor = Color.white;
+        Field.hover.textColor = TxtMain;
+        Field.alignment = TextAnchor.MiddleLeft;
+        Field.padding = new RectOffset(6, 6, 0, 0);
+        Field.fontSize = 12;
+        if ((Object)val != (Object)null)
+        {
+            Field.font = val;
+        }
+
+        Toggle = new GUIStyle(GUI.skin.toggle);
+        Toggle.normal.textColor = TxtSub;
+        Toggle.onNormal.textColor = TxtAccent;
+        Toggle.hover.textColor = TxtMain;
+        Toggle.onHover.textColor = TxtAccent;
+        Toggle.fontSize = 12;
+        Toggle.padding = new RectOffset(20, 0, 0, 0);
+        if ((Object)val != (Object)null)
+        {
+            Toggle.font = val;
+        }
+
+        Divider = Solid(Hex(2896188), Hex(2896188), 0, 0);
+        Scroll = new GUIStyle(GUI.skin.scrollView)
+        {
+            padding = new RectOffset(0, 4, 0, 0)
+        };
+        OnVideoLabel = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 11,
+            alignment = TextAnchor.MiddleLeft,
+            padding = new RectOffset(5, 5, 0, 0),
+            wordWrap = false
+        };
+        OnVideoLabel.normal.textColor = TxtMain;
+        OnVideoLabel.normal.background = Nine(Hex(724241, 0.78f), Hex(724241, 0.78f), 5, 0);
+        if ((Object)val != (Object)null)
+        {
+            OnVideoLabel.font = val;
+        }
+
+        Border = Solid(Hex(724241, 0.95f), Hex(724241, 0.95f), 2, 0);
+        SliderTrack = new GUIStyle(GUI.skin.horizontalSlider);
+        ApplyBg(SliderTrack, Nine(ColField, ColFieldEdge, 4, 1), 5);
+        SliderTrack.fixedHeight = 12f;
+        SliderThumb = new GUIStyle(GUI.skin.horizontalSliderThumb);
+        ApplyBg(SliderThumb, Nine(ColPrimaryHover, ColPrimaryHover, 5, 0), 6);
+        SliderThumb.fixedWidth = 12f;
+        SliderThumb.fixedHeight = 17f;
+    }
+
+    private static GUIStyle Text(Font font, int size, FontStyle fs, Color color, TextAnchor anchor, bool wrap = false)
+    {
+        GUIStyle val = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = size,
+            fontStyle = fs,
+            alignment = anchor,
+            wordWrap = wrap,
+            padding = new RectOffset(0, 0, 1, 1)
+        };
+        val.normal.textColor = color;
+        // Hover is given the same colour so that labels do not change colour under the mouse.
+        val.hover.textColor = color;
+        if ((Object)font != (Object)null)
+        {
+            val.font = font;
+        }
+
+        return val;
+    }
+
+    private static GUIStyle Solid(Color fill, Color edge, int radius, int border)
+    {
+        GUIStyle val = new GUIStyle();
+        // The slice equals the texture's corner size from Nine, so the curved part never
+        // stretches.
+        ApplyBg(val, Nine(fill, edge, radius, border), radius + border + 1);
+        return val;
+    }
+
+    private static GUIStyle Clickable(Font font, int size, Color normal, Color hover, Color active, Color textNormal, Color textHover, int radius, int border, Color edge = default(Color))
+    {
+        GUIStyle val = new GUIStyle(GUI.skin.button)
+        {
+            fontSize = size,
+            alignment = TextAnchor.MiddleCenter,
+            wordWrap = false,
+            padding = new RectOffset(6, 6, 0, 0),
+            margin = new RectOffset(2, 2, 2, 2)
+        };
+        if ((Object)font != (Object)null)
+        {
+            val.font = font;
+        }
+
+        int num = radius + border + 1;
+        // With no border the edge colour is ignored, so the default transparent edge is harmless.
+        Texture2D val2 = Nine(normal, (border > 0) ? edge : normal, radius, border);
+        Texture2D val3 = Nine(hover, (border > 0) ? edge : hover, radius, border);
+        Texture2D val4 = Nine(active, (border > 0) ? edge : active, radius, border);
+        val.border = new RectOffset(num, num, num, num);
+        val.normal.background = val2;
+        val.hover.background = val3;
+        val.active.background = val4;
+        // Focused looks like hover. All the "on" states use the active texture, so a selected
+        // button drawn as on looks pressed.
+        val.focused.background = val3;
+        val.onNormal.background = val4;
+        val.onHover.background = val3;
+        val.onActive.background = val4;
+        val.onFocused.background = val4;
+        val.normal.textColor = textNormal;
+        val.hover.textColor = textHover;
+        val.active.textColor = textHover;
+        val.focused.textColor = textHover;
+        val.onNormal.textColor = textHover;
+        val.onHover.textColor = textHover;
+        val.onActive.textColor = textHover;
+        val.onFocused.textColor = textHover;
+        return val;
+    }
+
+    private static void ApplyBg(GUIStyle s, Texture2D tex, int slice)
+    {
+        s.border = new RectOffset(slice, slice, slice, slice);
+        s.normal.background = tex;
+        s.hover.background = tex;
+        s.active.background = tex;
+        s.focused.background = tex;
+        s.onNormal.background = tex;
+        s.onHover.background = tex;
+        s.onActive.background = tex;
+        s.onFocused.background = tex;
+    }
+
+    /// <summary>
+    /// Draws a rounded rectangle as a 9-slice texture. The texture is 2*(radius+border+1)+2 pixels
+    /// square, at least 4, so the corners fit in the slice margins and 2 pixels stretch in the
+    /// middle. For radius 6 and border 1 it is 18x18 with outer radius 7 and inner radius 6.
+    /// </summary>
+    private static Texture2D Nine(Color fill, Color edge, int radius, int border)
+    {
+        int num = radius + border + 1;
+        int num2 = Mathf.Max(4, num * 2 + 2);
+        Texture2D val = new Texture2D(num2, num2, TextureFormat.ARGB32, false)
+        {
+            wrapMode = TextureWrapMode.Clamp,
+            filterMode = FilterMode.Bilinear,
+            hideFlags = HideFlags.HideAndDontSave
+        };
+        Color[] array = new Color[num2 * num2];
+        float num3 = Mathf.Max(0.001f, radius + border);
+        float num4 = Mathf.Max(0f, num3 - (float)border);
+        for (int i = 0; i < num2; i++)
+        {
+            for (int j = 0; j < num2; j++)
+            {
+                float num5 = (float)j + 0.5f;
+                float num6 = (float)i + 0.5f;
+                // Distance past the corner circle's centre on each axis, which is zero along the
+                // straight edges. At pixel 0 with outer radius 7 it is 7-0.5=6.5. Alpha is then 1,
+                // but the inner weight is 0, so that pixel takes the edge colour. Pixel 1 gives
+                // 5.5 and is fill, so a border of 1 is one pixel wide.
+                float num7 = Mathf.Max(0f, Mathf.Max(num3 - num5, num5 - ((float)num2 - num3)));
+                float num8 = Mathf.Max(0f, Mathf.Max(num3 - num6, num6 - ((float)num2 - num3)));
+                float num9 = Mathf.Sqrt(num7 * num7 + num8 * num8);
+                // The +0.5 gives about one pixel of antialiasing across the curve.
+                float num10 = Mathf.Clamp01(num3 - num9 + 0.5f);
+                float num11 = Mathf.Clamp01(num4 - num9 + 0.5f);
+                Color val2 = ((border > 0) ? Color.Lerp(edge, fill, num11) : fill);
+                val2.a *= num10;
+                array[i * num2 + j] = val2;
+            }
+        }
+
+        val.SetPixels(array);
+        val.Apply(updateMipmaps: false, makeNoLongerReadable: false);
+        return val;
+    }
+
+    private static Font ResolveFont()
+    {
+        // Turning this off takes effect at the next rebuild after Invalidate. A null font leaves
+        // every style on the skin's default font.
+        if (!UseSystemFont)
+        {
+            FontName = "(Unity 内置)";
+            return null;
+        }
+
+        // A found font is reused. If no font was found, the OS lookup runs again on every rebuild,
+        // because the cached font is still null.
+        if (_fontResolved && (Object)_cachedFont != (Object)null)
+        {
+            FontName = _cachedFont.name;
+            return _cachedFont;
+        }
+
+        _fontResolved = true;
+        try
+        {
+            string[] oSInstalledFontNames = Font.GetOSInstalledFontNames();
+            string[] array = FontCandidates;
+            // The first installed candidate wins, so the array order is the order of preference. A
+            // candidate that fails to load falls through to the next one.
+            foreach (string text in array)
+            {
+                if (oSInstalledFontNames != null && Array.IndexOf(oSInstalledFontNames, text) >= 0)
+                {
+                    // 14 is only the base size. Each style sets its own fontSize.
+                    Font val = Font.CreateDynamicFontFromOSFont(text, 14);
+                    if ((Object)val == (Object)null)
+                    {
+                        continue;
+                    }
+
+                    val.hideFlags = HideFlags.HideAndDontSave;
+                    _cachedFont = val;
+                    FontName = text;
+                    Log?.Invoke("面板字体已切换为系统字体：" + text);
+                    return val;
+                }
+            }
+
+            Log?.Invoke("未找到候选中文字体，沿用 Unity 内置字体。");
+        }
+        catch (Exception ex)
+        {
+            Log?.Invoke("加载系统字体失败，沿用内置字体：" + ex.Message);
+        }
+
+        FontName = "(Unity 内置)";
+        return null;
+    }
+}
+
+internal static class PanelWidgets
+{
+    public static void BeginCard(string title = null)
+    {
+        GUILayout.BeginVertical(PanelTheme.Card, Array.Empty<GUILayoutOption>());
+        if (!string.IsNullOrEmpty(title))
+        {
+            GUILayout.Label(title, PanelTheme.CardTitle, Array.Empty<GUILayoutOption>());
+            Divider();
+        }
+    }
+
+    public static void EndCard()
+    {
+        GUILayout.EndVertical();
+    }
+
+    public static void Divider()
+    {
+        // A one-pixel line across the full width, followed by 4 pixels of space.
+        GUI.Box(GUILayoutUtility.GetRect(1f, 1f, GUILayout.ExpandWidth(true)), GUIContent.none, PanelTheme.Divider);
+        GUILayout.Space(4f);
+    }
+
+    public static void Info(string text)
+    {
+        GUILayout.Label(text, PanelTheme.Sub, Array.Empty<GUILayoutOption>());
+    }
+
+    public static void Hint(string text)
+    {
+        GUILayout.Label(text, PanelTheme.Hint, Array.Empty<GUILayoutOption>());
+    }
+
+    public static void Caption(string text, float width)
+    {
+        GUILayout.Label(text, PanelTheme.Sub, GUILayout.Width(width));
+    }
+
+    public static void KV(string label, string value, float labelWidth = 96f)
+    {
+        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
+        GUILayout.Label(value, PanelTheme.Value, Array.Empty<GUILayoutOption>());
+        GUILayout.EndHorizontal();
+    }
+
+    public static void KVColored(string label, string value, Color color, float labelWidth = 96f)
+    {
+        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
+        // This is a fresh copy for each call, so the shared Value style keeps its colour.
+        GUIStyle val = new GUIStyle(PanelTheme.Value);
+        val.normal.textColor = color;
+        GUILayout.Label(value, val, Array.Empty<GUILayoutOption>());
+        GUILayout.EndHorizontal();
+    }
+
+    public static bool Btn(string label, float width, GUIStyle style = null, float height = 21f)
+    {
+        return GUILayout.Button(label, style ?? PanelTheme.Button, GUILayout.Width(width), GUILayout.Height(height));
+    }
+
+    public static bool BtnWide(string label, GUIStyle style = null, float height = 23f)
+    {
+        return GUILayout.Button(label, style ?? PanelTheme.Button, GUILayout.ExpandWidth(true), GUILayout.Height(height));
+    }
+
+    public static string TextBox(string value, float width)
+    {
+        // A null value is shown and returned as an empty string.
+        return GUILayout.TextField(value ?? string.Empty, PanelTheme.Field, GUILayout.Width(width), GUILayout.Height(20f));
+    }
+
+    public static bool ToggleRow(bool value, string label, string hint = null)
+    {
+        // The leading spaces add a gap between the checkbox and the text, on top of the style's
+        // 20-pixel left padding.
+        bool num = GUILayout.Toggle(value, "  " + label, PanelTheme.Toggle, Array.Empty<GUILayoutOption>());
+        if (!string.IsNullOrEmpty(hint))
+        {
+            Hint(hint);
+        }
+
+        return num;
+    }
+
+    public static float SliderRow(string label, float value, float min, float max, string format = "0.##", float labelWidth = 108f, float valueWidth = 52f)
+    {
+        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
+        float result = GUILayout.HorizontalSlider(value, min, max, PanelTheme.SliderTrack, PanelTheme.SliderThumb, GUILayout.Height(18f));
+        // The value is formatted with the invariant culture, so the decimal mark is always '.'.
+        GUILayout.Label(Fmt(result, format), PanelTheme.Value, GUILayout.Width(valueWidth));
+        GUILayout.EndHorizontal();
+        return result;
+    }
+
+    public static float NumberRow(string label, float value, float step, float min, float max, string format = "0", float labelWidth = 108f, float valueWidth = 56f)
+    {
+        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
+        if (GUILayout.Button("－", PanelTheme.Mini, GUILayout.Width(26f), GUILayout.Height(18f)))
+        {
+            // Each press rounds to a whole number and then clamps. For example, 7 with step 5 and
+            // max 10 gives 10. A step below 0.5 leaves a whole value where it is. The incoming
+            // value is not clamped unless a button is pressed.
+            value = Mathf.Clamp(Mathf.Round(value - step), min, max);
+        }
+
+        GUILayout.Label(Fmt(value, format), PanelTheme.Value, GUILayout.Width(valueWidth));
+        if (GUILayout.Button("＋", PanelTheme.Mini, GUILayout.Width(26f), GUILayout.Height(18f)))
+        {
+            value = Mathf.Clamp(Mathf.Round(value + step), min, max);
+        }
+
+        GUILayout.FlexibleSpace();
+        GUILayout.EndHorizontal();
+        return value;
+    }
+
+    public static int ChipRow(string[] labels, int selected, float width = 62f)
+    {
+        // Returns -1 when no chip was clicked during this event, not the current selection, so the
+        // caller keeps its own state. A selected index outside the labels highlights nothing.
+        int result = -1;
+        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        for (int i = 0; i < labels.Length; i++)
+        {
+            bool flag = selected == i;
+            if (GUILayout.Button(labels[i], flag ? PanelTheme.ChipOn : PanelTheme.Chip, GUILayout.Width(width), GUILayout.Height(20f)))
+            {
+                result = i;
+            }
+        }
+
+        GUILayout.FlexibleSpace();
+        GUILayout.EndHorizontal();
+        return result;
+    }
+
+    public static string Fmt(float value, string format)
+    {
+        return value.ToString(format, CultureInfo.InvariantCulture);
+    }
+}
+
+[HarmonyPatch(typeof(CharacterAfflictions), "AddStatus", new Type[] { typeof(CharacterAfflictions.STATUSTYPE), typeof(float), typeof(bool), typeof(bool), typeof(bool), typeof(bool) })]
+internal static class Patch_AddStatus
+{
+    // Returning false skips the original AddStatus. Zero or negative amounts, which lower a
+    // status, and changes on other players' characters always go through untouched.
+    private static bool Prefix(CharacterAfflictions __instance, CharacterAfflictions.STATUSTYPE statusType, float amount)
+    {
+        try
+        {
+            if (amount <= 0f)
+            {
+                return true;
+            }
+
+            if ((Object)__instance.character == (Object)null || !__instance.character.IsLocal)
+            {
+                return true;
+            }
+
+            // A Drowsy gain is dropped while immunity is on and any Mandrake or our own voice is
+            // screaming. Since it returns here, a blocked gain never sets off the damage reaction.
+            if (statusType == CharacterAfflictions.STATUSTYPE.Drowsy && Plugin.ImmunityEnabled.Value && (Patch_MandrakeScreaming.MandrakeImmunityActive || VoiceInjector.IsScreaming))
+            {
+                return false;
+            }
+
+            if (Plugin.IsAutoTriggerStatus(statusType))
+            {
+                // Status amounts are scaled by 100 before being passed on, so 0.05 becomes 5.
+                Plugin.Core?.OnDamageTaken(amount * 100f);
+            }
+        }
+        catch (Exception ex)
+        {
+            // After an exception the original still runs.
+            Plugin.Log.LogWarning((object)("[状态检测] 异常: " + ex.Message));
+        }
+
+        return true;
+    }
+}
+
+[HarmonyPatch(typeof(Mandrake), "screaming", MethodType.Setter)]
+internal static class Patch_MandrakeScreaming
+{
+    internal static volatile bool MandrakeImmunityActive;
+
+    /// <summary>
+    /// This runs before the setter, so the flag follows every assignment on any Mandrake. One flag
+    /// is shared by all instances, and the last setter wins.
+    /// </summary>
+    private static void Prefix(bool value)
+    {
+        MandrakeImmunityActive = value;
+    }
+}
+
+[HarmonyPatch(typeof(CharacterVoiceHandler), "PushToTalk")]
+internal static class Patch_PushToTalk
+{
+    internal static volatile int ForcedCount;
+
+    private static FieldInfo _recorderField;
+
+    /// <summary>
+    /// While our scream plays, the local character's transmission is forced on. The original is
+    /// skipped so its push-to-talk handling cannot switch it off during the scream.
+    /// </summary>
+    private static bool Prefix(CharacterVoiceHandler __instance)
+    {
+        if (!VoiceInjector.IsScreaming)
+        {
+            return true;
+        }
+
+        Character componentInParent = __instance.GetComponentInParent<Character>();
+        if ((Object)componentInParent == (Object)null || !componentInParent.IsLocal)
+        {
+            return true;
+        }
+
+        __instance.transmitting = true;
+        // The lookup result is cached. If the field does not exist it stays null, the lookup runs
+        // again on the next call, and only the transmitting flag is set.
+        if (_recorderField == null)
+        {
+            _recorderField = typeof(CharacterVoiceHandler).GetField("m_Recorder", BindingFlags.Instance | BindingFlags.NonPublic);
+        }
+
+        Recorder recorder = _recorderField?.GetValue(__instance) as Recorder;
+        if ((Object)recorder != (Object)null)
+        {
+            recorder.TransmitEnabled = true;
+        }
+
+        ForcedCount++;
+        return false;
+    }
+}
