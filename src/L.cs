@@ -2,9 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace MandrakeKing
 {

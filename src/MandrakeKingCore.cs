@@ -6,10 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using Zorro.Core;
 
 namespace MandrakeKing
 {

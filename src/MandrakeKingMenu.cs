@@ -315,7 +315,7 @@ namespace MandrakeKing
                 Plugin.LocalMonitorGain.Value = localGain;
             }
             PanelWidgets.Hint(L.T("声源留空时自动使用游戏内的曼德拉草叫声。", "Leave the clip name empty to use the in-game mandrake scream."));
-            string clip = PanelWidgets.TextBox(Plugin.MandrakeAudioClipName.Value);
+            string clip = PanelWidgets.TextBox(Plugin.MandrakeAudioClipName.Value, 240f);
             if (clip != Plugin.MandrakeAudioClipName.Value)
             {
                 Plugin.MandrakeAudioClipName.Value = clip;

@@ -271,7 +271,7 @@ namespace MandrakeKing
         {
             // Unpatching is best effort during shutdown; any exception is swallowed so destruction
             // is never interrupted.
-            try { _harmony?.UnpatchSelf(); } catch { }
+            try { _harmony?.UnpatchAll(Id); } catch { }
         }
     }
 
