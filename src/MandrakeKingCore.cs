@@ -105,6 +105,7 @@ namespace MandrakeKing
         private object _mandrakeClip;           // 通用 AudioClip（场景 SFX 或内嵌 WAV 烧入 gain）
         private string _clipSource;             // 调试用：当前 clip 是怎么来的
         private float _clipGainFingerprint;     // 当前 clip 已烧入的 gain（gain 变化时判断是否需要重建）
+        private string _clipNameFingerprint;    // 当前 clip 对应的配置资源名（改名后下次尖叫重新查找）
         private object _broadcastClip;          // 广播专用：按语音编码采样率重采样并烧入 gain 的 AudioClip
         private float _broadcastGainFingerprint;// 广播 clip 已应用的 gain
         private int _broadcastSampleRate;       // 广播 clip 的目标采样率
@@ -196,13 +197,16 @@ namespace MandrakeKing
         /// gain <= 1：优先复用场景里已有的 Mandrake 声源的 clip（原版音色）；
         ///   未找到任何场景 Mandrake clip 时自动退化到内嵌 WAV。
         /// gain > 1：统一走 WAV 烧入路径。
+        /// 配置了叫声资源名时（gain <= 1），优先使用同名的已加载 AudioClip。
         /// </summary>
         internal object GetOrLoadClip(float gain)
         {
             // The cache is keyed by exact float equality. Callers pass either the constant 1 or a
-            // config value, so repeated calls hit the cache.
-            if (_mandrakeClip != null && _clipGainFingerprint == gain)
+            // config value, so repeated calls hit the cache. A changed clip name also rebuilds it.
+            string clipName = Plugin.MandrakeAudioClipName.Value;
+            if (_mandrakeClip != null && _clipGainFingerprint == gain && _clipNameFingerprint == clipName)
                 return _mandrakeClip;
+            _clipNameFingerprint = clipName;
 
             if (_mandrakeClip != null)
             {
@@ -214,8 +218,8 @@ namespace MandrakeKing
             // into it. Gains above 1 always take the embedded WAV path.
             if (gain <= 1f)
             {
-                // 优先场景 SFX（保持原版音色）
-                _mandrakeClip = TryLoadFromSceneSfx();
+                // 优先配置名对应的 clip，其次场景 SFX（保持原版音色）
+                _mandrakeClip = TryLoadByName(clipName) ?? TryLoadFromSceneSfx();
                 if (_mandrakeClip != null)
                 {
                     _clipSource = "SceneSFX";
@@ -236,6 +240,18 @@ namespace MandrakeKing
             }
 
             Plugin.Log.LogWarning("[尖叫] 两条路径都失败，无法加载 AudioClip");
+            return null;
+        }
+
+        /// <summary>在已加载的 AudioClip 中找名字完全相同的一个；名字为空或找不到时返回 null。</summary>
+        private object TryLoadByName(string clipName)
+        {
+            if (string.IsNullOrEmpty(clipName) || _audioClipType == null) return null;
+            foreach (var clip in Resources.FindObjectsOfTypeAll(_audioClipType))
+            {
+                if (clip != null && clip.name == clipName) return clip;
+            }
+            Plugin.Log.LogWarning($"[尖叫] 未找到名为 {clipName} 的 AudioClip，沿用默认叫声");
             return null;
         }
 
