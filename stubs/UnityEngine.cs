@@ -275,7 +275,6 @@ namespace UnityEngine
         private static double _time;
         public static float time { get; private set; }
         public static float unscaledTime => time;
-        public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
@@ -283,7 +282,6 @@ namespace UnityEngine
             frameCount++;
             _time += dt;
             time = (float)_time;
-            deltaTime = dt;
         }
     }
 
@@ -306,7 +304,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
     }
 
@@ -346,16 +343,13 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x, y, z, w;
-        public static Quaternion identity => new Quaternion { w = 1f };
+        public static Quaternion identity => default;
     }
 
+    /// <summary>Nothing is rendered, so a matrix carries no numbers.</summary>
     public struct Matrix4x4
     {
-        public Vector3 Translation, Scale;
-        public Quaternion Rotation;
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) =>
-            new Matrix4x4 { Translation = pos, Rotation = q, Scale = s };
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => default;
     }
 
     public struct Color
@@ -390,19 +384,13 @@ namespace UnityEngine
 
     // ---------------------------------------------------------------- textures and fonts
 
+    /// <summary>Nothing is rendered, so a texture keeps no pixels.</summary>
     public class Texture2D : Object
     {
-        private Color[] _pixels;
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-        }
-        public int width { get; }
-        public int height { get; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
-        public void SetPixels(Color[] colors) { _pixels = colors; }
+        public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -551,7 +539,7 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
 
         public static GUISkin skin { get; } = new GUISkin();
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f, 1f, 1f));
+        public static Matrix4x4 matrix { get; set; }
 
         internal static readonly List<string> Lines = new List<string>();
         private static readonly Stack<bool> Groups = new Stack<bool>();
