@@ -375,7 +375,8 @@ namespace MandrakeKing
                             Plugin.Log.LogInfo($"[尖叫] 叫声重采样 {info.SampleRate}Hz → {targetRate}Hz（{samples.Length} 采样）");
                         }
 
-                        var createArgs = new object[] { "MandrakeScream", samples.Length, info.Channels, createRate, false };
+                        // Create takes the length in frames (samples per channel), not the interleaved count.
+                        var createArgs = new object[] { "MandrakeScream", samples.Length / info.Channels, info.Channels, createRate, false };
                         var clip = _audioClipCreate.Invoke(null, createArgs);
                         if (clip == null)
                         {

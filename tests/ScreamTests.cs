@@ -32,7 +32,7 @@ namespace MandrakeKing.Tests
         {
             var during = _host.Run("key H", "show", "wait 1", "show");
             Assert.Contains("[Audio] play Mandrake_Scream (44100 samples, 1 ch, 44100 Hz) at (0.00, 0.00, 0.00), volume 0.40", during);
-            Assert.Contains("source=AudioClip input=MandrakeScream (24000 samples, 1 ch, 48000 Hz) clip=MandrakeScream (24000 samples, 1 ch, 48000 Hz) loop=False rate=48000 transmit=True", during);
+            Assert.Contains("source=AudioClip input=MandrakeScream (24000 samples, 2 ch, 48000 Hz) clip=MandrakeScream (24000 samples, 2 ch, 48000 Hz) loop=False rate=48000 transmit=True", during);
             Assert.Equal(2, Count(during, "voice handler: transmitting=True"));
             Assert.Equal(2, Count(during, "dsp: AEC=False Bypass=True"));
 
