@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
@@ -157,6 +158,8 @@ internal static class PanelTheme
 
     private static bool _built;
 
+    private static readonly List<Texture2D> _textures = new List<Texture2D>();
+
     private static Font _cachedFont;
 
     private static bool _fontResolved;
@@ -251,6 +254,13 @@ internal static class PanelTheme
         }
 
         _built = true;
+        // The previous build's textures are released before the new ones are made.
+        foreach (Texture2D old in _textures)
+        {
+            Object.Destroy(old);
+        }
+
+        _textures.Clear();
         Font val = ResolveFont();
         Window = Solid(ColWindow, ColWindowEdge, 10, 1);
         Window.padding = new RectOffset(0, 0, 0, 0);
@@ -481,6 +491,7 @@ internal static class PanelTheme
 
         val.SetPixels(array);
         val.Apply(updateMipmaps: false, makeNoLongerReadable: false);
+        _textures.Add(val);
         return val;
     }
 

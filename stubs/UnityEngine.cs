@@ -41,6 +41,8 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
+        public static void Destroy(Object obj) => All.Remove(obj);
+
         internal static Object[] FindAll(Type type) => All.Where(type.IsInstanceOfType).ToArray();
     }
 

@@ -37,6 +37,10 @@ namespace MandrakeKing.Tests
             Assert.Contains("  房主 是  模式 仅音效  免疫 开", opened);
             Assert.Contains("  叫声按键  [H]  [清除]", opened);
             Assert.Contains("--- cursor visible: True", opened);
+            int textures = Resources.FindObjectsOfTypeAll(typeof(Texture2D)).Length;
+            PanelTheme.Invalidate();
+            _host.Run("wait 0.05");
+            Assert.Equal(textures, Resources.FindObjectsOfTypeAll(typeof(Texture2D)).Length);
 
             var english = _host.Run("click EN", "set Duration (s) = 5", "click H", "show");
             Assert.Contains("  Scream key  [Press any key...]  [Clear]", english);
