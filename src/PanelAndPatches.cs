@@ -85,11 +85,11 @@ internal sealed class PanelHost : MonoBehaviour
         {
             Panel?.Draw();
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
             // The full exception, with stack, is logged here. The key handler logs only the
             // message.
-            LogError?.Invoke($"绘制面板异常：{arg}");
+            LogError?.Invoke($"绘制面板异常：{ex}");
         }
     }
 
@@ -164,7 +164,7 @@ internal static class PanelTheme
 
     private static bool _fontResolved;
 
-    private static readonly string[] FontCandidates = new string[10] { "Microsoft YaHei UI", "Microsoft YaHei", "微软雅黑", "Noto Sans SC", "Source Han Sans SC", "PingFang SC", "SimHei", "黑体", "SimSun", "宋体" };
+    private static readonly string[] FontCandidates = new string[] { "Microsoft YaHei UI", "Microsoft YaHei", "微软雅黑", "Noto Sans SC", "Source Han Sans SC", "PingFang SC", "SimHei", "黑体", "SimSun", "宋体" };
 
     public static GUIStyle Window { get; private set; }
 
@@ -248,7 +248,7 @@ internal static class PanelTheme
     {
         // Rebuilds after Invalidate, or when Unity has destroyed the window texture and it
         // compares equal to null. GUI.skin is read below, so this has to run inside OnGUI.
-        if (_built && Window != null && (Object)Window.normal.background != (Object)null)
+        if (_built && Window != null && Window.normal.background != null)
         {
             return;
         }
@@ -261,28 +261,28 @@ internal static class PanelTheme
         }
 
         _textures.Clear();
-        Font val = ResolveFont();
+        Font font = ResolveFont();
         Window = Solid(ColWindow, ColWindowEdge, 10, 1);
         Window.padding = new RectOffset(0, 0, 0, 0);
         Window.overflow = new RectOffset(0, 0, 0, 0);
         TitleBar = Solid(ColTitleBar, ColTitleBar, 10, 0);
         TitleBar.padding = new RectOffset(12, 12, 0, 0);
-        TitleText = Text(val, 14, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
-        TitleNote = Text(val, 10, FontStyle.Normal, TxtWeak, TextAnchor.MiddleLeft);
-        Label = Text(val, 13, FontStyle.Normal, TxtMain, TextAnchor.MiddleLeft, wrap: true);
-        Sub = Text(val, 12, FontStyle.Normal, TxtSub, TextAnchor.MiddleLeft, wrap: true);
-        Hint = Text(val, 11, FontStyle.Normal, TxtWeak, TextAnchor.UpperLeft, wrap: true);
-        Value = Text(val, 13, FontStyle.Bold, TxtAccent, TextAnchor.MiddleLeft, wrap: true);
-        CardTitle = Text(val, 13, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
+        TitleText = Text(font, 14, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
+        TitleNote = Text(font, 10, FontStyle.Normal, TxtWeak, TextAnchor.MiddleLeft);
+        Label = Text(font, 13, FontStyle.Normal, TxtMain, TextAnchor.MiddleLeft, wrap: true);
+        Sub = Text(font, 12, FontStyle.Normal, TxtSub, TextAnchor.MiddleLeft, wrap: true);
+        Hint = Text(font, 11, FontStyle.Normal, TxtWeak, TextAnchor.UpperLeft, wrap: true);
+        Value = Text(font, 13, FontStyle.Bold, TxtAccent, TextAnchor.MiddleLeft, wrap: true);
+        CardTitle = Text(font, 13, FontStyle.Bold, TxtMain, TextAnchor.MiddleLeft);
         NavBg = Solid(ColNavBg, ColNavBg, 0, 0);
         NavBg.padding = new RectOffset(6, 6, 8, 8);
         // Nav background colour with zero alpha, so an unselected item shows the nav panel through
         // it until hovered.
-        NavItem = Clickable(val, 13, new Color(ColNavBg.r, ColNavBg.g, ColNavBg.b, 0f), ColBtnHover, ColSelected, TxtSub, TxtMain, 6, 0);
+        NavItem = Clickable(font, 13, new Color(ColNavBg.r, ColNavBg.g, ColNavBg.b, 0f), ColBtnHover, ColSelected, TxtSub, TxtMain, 6, 0);
         NavItem.alignment = TextAnchor.MiddleLeft;
         NavItem.padding = new RectOffset(10, 6, 0, 0);
         NavItem.margin = new RectOffset(0, 0, 1, 1);
-        NavItemOn = Clickable(val, 13, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 6, 1, ColSelectedEdge);
+        NavItemOn = Clickable(font, 13, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 6, 1, ColSelectedEdge);
         NavItemOn.fontStyle = FontStyle.Bold;
         NavItemOn.alignment = TextAnchor.MiddleLeft;
         NavItemOn.padding = new RectOffset(10, 6, 0, 0);
@@ -290,22 +290,22 @@ internal static class PanelTheme
         Card = Solid(ColCard, ColCardEdge, 8, 1);
         Card.padding = new RectOffset(10, 10, 8, 9);
         Card.margin = new RectOffset(0, 0, 3, 5);
-        Button = Clickable(val, 12, ColBtn, ColBtnHover, ColBtnActive, TxtMain, Color.white, 6, 1, ColBtnEdge);
-        ButtonPrimary = Clickable(val, 12, ColPrimary, ColPrimaryHover, ColPrimaryHover, Hex(1774600), Color.white, 6, 0);
+        Button = Clickable(font, 12, ColBtn, ColBtnHover, ColBtnActive, TxtMain, Color.white, 6, 1, ColBtnEdge);
+        ButtonPrimary = Clickable(font, 12, ColPrimary, ColPrimaryHover, ColPrimaryHover, Hex(1774600), Color.white, 6, 0);
         ButtonPrimary.fontStyle = FontStyle.Bold;
-        ButtonDanger = Clickable(val, 12, ColDanger, ColDangerHover, ColDangerHover, Hex(16771561), Color.white, 6, 0);
-        Mini = Clickable(val, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 5, 1, ColBtnEdge);
+        ButtonDanger = Clickable(font, 12, ColDanger, ColDangerHover, ColDangerHover, Hex(16771561), Color.white, 6, 0);
+        Mini = Clickable(font, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 5, 1, ColBtnEdge);
         Mini.padding = new RectOffset(4, 4, 0, 0);
-        Chip = Clickable(val, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 9, 1, ColBtnEdge);
+        Chip = Clickable(font, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 9, 1, ColBtnEdge);
         Chip.padding = new RectOffset(6, 6, 2, 2);
-        ChipOn = Clickable(val, 11, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 9, 1, ColSelectedEdge);
+        ChipOn = Clickable(font, 11, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 9, 1, ColSelectedEdge);
         ChipOn.fontStyle = FontStyle.Bold;
         ChipOn.padding = new RectOffset(6, 6, 2, 2);
-        Row = Clickable(val, 12, Hex(1777446, 0.55f), ColBtnHover, ColBtnActive, TxtMain, Color.white, 5, 0);
+        Row = Clickable(font, 12, Hex(1777446, 0.55f), ColBtnHover, ColBtnActive, TxtMain, Color.white, 5, 0);
         Row.alignment = TextAnchor.MiddleLeft;
         Row.padding = new RectOffset(8, 8, 0, 0);
         Row.margin = new RectOffset(0, 0, 1, 1);
-        RowOn = Clickable(val, 12, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 5, 1, ColSelectedEdge);
+        RowOn = Clickable(font, 12, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 5, 1, ColSelectedEdge);
         RowOn.fontStyle = FontStyle.Bold;
         RowOn.alignment = TextAnchor.MiddleLeft;
         RowOn.padding = new RectOffset(8, 8, 0, 0);
@@ -318,9 +318,9 @@ internal static class PanelTheme
         Field.alignment = TextAnchor.MiddleLeft;
         Field.padding = new RectOffset(6, 6, 0, 0);
         Field.fontSize = 12;
-        if ((Object)val != (Object)null)
+        if (font != null)
         {
-            Field.font = val;
+            Field.font = font;
         }
 
         Toggle = new GUIStyle(GUI.skin.toggle);
@@ -330,9 +330,9 @@ internal static class PanelTheme
         Toggle.onHover.textColor = TxtAccent;
         Toggle.fontSize = 12;
         Toggle.padding = new RectOffset(20, 0, 0, 0);
-        if ((Object)val != (Object)null)
+        if (font != null)
         {
-            Toggle.font = val;
+            Toggle.font = font;
         }
 
         Divider = Solid(Hex(2896188), Hex(2896188), 0, 0);
@@ -349,9 +349,9 @@ internal static class PanelTheme
         };
         OnVideoLabel.normal.textColor = TxtMain;
         OnVideoLabel.normal.background = Nine(Hex(724241, 0.78f), Hex(724241, 0.78f), 5, 0);
-        if ((Object)val != (Object)null)
+        if (font != null)
         {
-            OnVideoLabel.font = val;
+            OnVideoLabel.font = font;
         }
 
         Border = Solid(Hex(724241, 0.95f), Hex(724241, 0.95f), 2, 0);
@@ -366,7 +366,7 @@ internal static class PanelTheme
 
     private static GUIStyle Text(Font font, int size, FontStyle fs, Color color, TextAnchor anchor, bool wrap = false)
     {
-        GUIStyle val = new GUIStyle(GUI.skin.label)
+        GUIStyle style = new GUIStyle(GUI.skin.label)
         {
             fontSize = size,
             fontStyle = fs,
@@ -374,29 +374,29 @@ internal static class PanelTheme
             wordWrap = wrap,
             padding = new RectOffset(0, 0, 1, 1)
         };
-        val.normal.textColor = color;
+        style.normal.textColor = color;
         // Hover is given the same colour so that labels do not change colour under the mouse.
-        val.hover.textColor = color;
-        if ((Object)font != (Object)null)
+        style.hover.textColor = color;
+        if (font != null)
         {
-            val.font = font;
+            style.font = font;
         }
 
-        return val;
+        return style;
     }
 
     private static GUIStyle Solid(Color fill, Color edge, int radius, int border)
     {
-        GUIStyle val = new GUIStyle();
+        GUIStyle style = new GUIStyle();
         // The slice equals the texture's corner size from Nine, so the curved part never
         // stretches.
-        ApplyBg(val, Nine(fill, edge, radius, border), radius + border + 1);
-        return val;
+        ApplyBg(style, Nine(fill, edge, radius, border), radius + border + 1);
+        return style;
     }
 
     private static GUIStyle Clickable(Font font, int size, Color normal, Color hover, Color active, Color textNormal, Color textHover, int radius, int border, Color edge = default(Color))
     {
-        GUIStyle val = new GUIStyle(GUI.skin.button)
+        GUIStyle style = new GUIStyle(GUI.skin.button)
         {
             fontSize = size,
             alignment = TextAnchor.MiddleCenter,
@@ -404,36 +404,36 @@ internal static class PanelTheme
             padding = new RectOffset(6, 6, 0, 0),
             margin = new RectOffset(2, 2, 2, 2)
         };
-        if ((Object)font != (Object)null)
+        if (font != null)
         {
-            val.font = font;
+            style.font = font;
         }
 
-        int num = radius + border + 1;
+        int slice = radius + border + 1;
         // With no border the edge colour is ignored, so the default transparent edge is harmless.
-        Texture2D val2 = Nine(normal, (border > 0) ? edge : normal, radius, border);
-        Texture2D val3 = Nine(hover, (border > 0) ? edge : hover, radius, border);
-        Texture2D val4 = Nine(active, (border > 0) ? edge : active, radius, border);
-        val.border = new RectOffset(num, num, num, num);
-        val.normal.background = val2;
-        val.hover.background = val3;
-        val.active.background = val4;
+        Texture2D normalTex = Nine(normal, (border > 0) ? edge : normal, radius, border);
+        Texture2D hoverTex = Nine(hover, (border > 0) ? edge : hover, radius, border);
+        Texture2D activeTex = Nine(active, (border > 0) ? edge : active, radius, border);
+        style.border = new RectOffset(slice, slice, slice, slice);
+        style.normal.background = normalTex;
+        style.hover.background = hoverTex;
+        style.active.background = activeTex;
         // Focused looks like hover. All the "on" states use the active texture, so a selected
         // button drawn as on looks pressed.
-        val.focused.background = val3;
-        val.onNormal.background = val4;
-        val.onHover.background = val3;
-        val.onActive.background = val4;
-        val.onFocused.background = val4;
-        val.normal.textColor = textNormal;
-        val.hover.textColor = textHover;
-        val.active.textColor = textHover;
-        val.focused.textColor = textHover;
-        val.onNormal.textColor = textHover;
-        val.onHover.textColor = textHover;
-        val.onActive.textColor = textHover;
-        val.onFocused.textColor = textHover;
-        return val;
+        style.focused.background = hoverTex;
+        style.onNormal.background = activeTex;
+        style.onHover.background = hoverTex;
+        style.onActive.background = activeTex;
+        style.onFocused.background = activeTex;
+        style.normal.textColor = textNormal;
+        style.hover.textColor = textHover;
+        style.active.textColor = textHover;
+        style.focused.textColor = textHover;
+        style.onNormal.textColor = textHover;
+        style.onHover.textColor = textHover;
+        style.onActive.textColor = textHover;
+        style.onFocused.textColor = textHover;
+        return style;
     }
 
     private static void ApplyBg(GUIStyle s, Texture2D tex, int slice)
@@ -456,43 +456,43 @@ internal static class PanelTheme
     /// </summary>
     private static Texture2D Nine(Color fill, Color edge, int radius, int border)
     {
-        int num = radius + border + 1;
-        int num2 = Mathf.Max(4, num * 2 + 2);
-        Texture2D val = new Texture2D(num2, num2, TextureFormat.ARGB32, false)
+        int slice = radius + border + 1;
+        int size = Mathf.Max(4, slice * 2 + 2);
+        Texture2D texture = new Texture2D(size, size, TextureFormat.ARGB32, false)
         {
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear,
             hideFlags = HideFlags.HideAndDontSave
         };
-        Color[] array = new Color[num2 * num2];
-        float num3 = Mathf.Max(0.001f, radius + border);
-        float num4 = Mathf.Max(0f, num3 - (float)border);
-        for (int i = 0; i < num2; i++)
+        Color[] pixels = new Color[size * size];
+        float outerRadius = Mathf.Max(0.001f, radius + border);
+        float innerRadius = Mathf.Max(0f, outerRadius - border);
+        for (int i = 0; i < size; i++)
         {
-            for (int j = 0; j < num2; j++)
+            for (int j = 0; j < size; j++)
             {
-                float num5 = (float)j + 0.5f;
-                float num6 = (float)i + 0.5f;
+                float px = j + 0.5f;
+                float py = i + 0.5f;
                 // Distance past the corner circle's centre on each axis, which is zero along the
                 // straight edges. At pixel 0 with outer radius 7 it is 7-0.5=6.5. Alpha is then 1,
                 // but the inner weight is 0, so that pixel takes the edge colour. Pixel 1 gives
                 // 5.5 and is fill, so a border of 1 is one pixel wide.
-                float num7 = Mathf.Max(0f, Mathf.Max(num3 - num5, num5 - ((float)num2 - num3)));
-                float num8 = Mathf.Max(0f, Mathf.Max(num3 - num6, num6 - ((float)num2 - num3)));
-                float num9 = Mathf.Sqrt(num7 * num7 + num8 * num8);
+                float dx = Mathf.Max(0f, Mathf.Max(outerRadius - px, px - (size - outerRadius)));
+                float dy = Mathf.Max(0f, Mathf.Max(outerRadius - py, py - (size - outerRadius)));
+                float distance = Mathf.Sqrt(dx * dx + dy * dy);
                 // The +0.5 gives about one pixel of antialiasing across the curve.
-                float num10 = Mathf.Clamp01(num3 - num9 + 0.5f);
-                float num11 = Mathf.Clamp01(num4 - num9 + 0.5f);
-                Color val2 = ((border > 0) ? Color.Lerp(edge, fill, num11) : fill);
-                val2.a *= num10;
-                array[i * num2 + j] = val2;
+                float alpha = Mathf.Clamp01(outerRadius - distance + 0.5f);
+                float innerAlpha = Mathf.Clamp01(innerRadius - distance + 0.5f);
+                Color color = border > 0 ? Color.Lerp(edge, fill, innerAlpha) : fill;
+                color.a *= alpha;
+                pixels[i * size + j] = color;
             }
         }
 
-        val.SetPixels(array);
-        val.Apply(updateMipmaps: false, makeNoLongerReadable: false);
-        _textures.Add(val);
-        return val;
+        texture.SetPixels(pixels);
+        texture.Apply(updateMipmaps: false, makeNoLongerReadable: false);
+        _textures.Add(texture);
+        return texture;
     }
 
     private static Font ResolveFont()
@@ -507,7 +507,7 @@ internal static class PanelTheme
 
         // A found font is reused. If no font was found, the OS lookup runs again on every rebuild,
         // because the cached font is still null.
-        if (_fontResolved && (Object)_cachedFont != (Object)null)
+        if (_fontResolved && _cachedFont != null)
         {
             FontName = _cachedFont.name;
             return _cachedFont;
@@ -516,26 +516,25 @@ internal static class PanelTheme
         _fontResolved = true;
         try
         {
-            string[] oSInstalledFontNames = Font.GetOSInstalledFontNames();
-            string[] array = FontCandidates;
+            string[] installedFonts = Font.GetOSInstalledFontNames();
             // The first installed candidate wins, so the array order is the order of preference. A
             // candidate that fails to load falls through to the next one.
-            foreach (string text in array)
+            foreach (string fontName in FontCandidates)
             {
-                if (oSInstalledFontNames != null && Array.IndexOf(oSInstalledFontNames, text) >= 0)
+                if (installedFonts != null && Array.IndexOf(installedFonts, fontName) >= 0)
                 {
                     // 14 is only the base size. Each style sets its own fontSize.
-                    Font val = Font.CreateDynamicFontFromOSFont(text, 14);
-                    if ((Object)val == (Object)null)
+                    Font font = Font.CreateDynamicFontFromOSFont(fontName, 14);
+                    if (font == null)
                     {
                         continue;
                     }
 
-                    val.hideFlags = HideFlags.HideAndDontSave;
-                    _cachedFont = val;
-                    FontName = text;
-                    Log?.Invoke("面板字体已切换为系统字体：" + text);
-                    return val;
+                    font.hideFlags = HideFlags.HideAndDontSave;
+                    _cachedFont = font;
+                    FontName = fontName;
+                    Log?.Invoke("面板字体已切换为系统字体：" + fontName);
+                    return font;
                 }
             }
 
@@ -555,10 +554,10 @@ internal static class PanelWidgets
 {
     public static void BeginCard(string title = null)
     {
-        GUILayout.BeginVertical(PanelTheme.Card, Array.Empty<GUILayoutOption>());
+        GUILayout.BeginVertical(PanelTheme.Card);
         if (!string.IsNullOrEmpty(title))
         {
-            GUILayout.Label(title, PanelTheme.CardTitle, Array.Empty<GUILayoutOption>());
+            GUILayout.Label(title, PanelTheme.CardTitle);
             Divider();
         }
     }
@@ -577,12 +576,12 @@ internal static class PanelWidgets
 
     public static void Info(string text)
     {
-        GUILayout.Label(text, PanelTheme.Sub, Array.Empty<GUILayoutOption>());
+        GUILayout.Label(text, PanelTheme.Sub);
     }
 
     public static void Hint(string text)
     {
-        GUILayout.Label(text, PanelTheme.Hint, Array.Empty<GUILayoutOption>());
+        GUILayout.Label(text, PanelTheme.Hint);
     }
 
     public static void Caption(string text, float width)
@@ -592,20 +591,20 @@ internal static class PanelWidgets
 
     public static void KV(string label, string value, float labelWidth = 96f)
     {
-        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.BeginHorizontal();
         GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
-        GUILayout.Label(value, PanelTheme.Value, Array.Empty<GUILayoutOption>());
+        GUILayout.Label(value, PanelTheme.Value);
         GUILayout.EndHorizontal();
     }
 
     public static void KVColored(string label, string value, Color color, float labelWidth = 96f)
     {
-        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.BeginHorizontal();
         GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
         // This is a fresh copy for each call, so the shared Value style keeps its colour.
-        GUIStyle val = new GUIStyle(PanelTheme.Value);
-        val.normal.textColor = color;
-        GUILayout.Label(value, val, Array.Empty<GUILayoutOption>());
+        GUIStyle style = new GUIStyle(PanelTheme.Value);
+        style.normal.textColor = color;
+        GUILayout.Label(value, style);
         GUILayout.EndHorizontal();
     }
 
@@ -629,18 +628,18 @@ internal static class PanelWidgets
     {
         // The leading spaces add a gap between the checkbox and the text, on top of the style's
         // 20-pixel left padding.
-        bool num = GUILayout.Toggle(value, "  " + label, PanelTheme.Toggle, Array.Empty<GUILayoutOption>());
+        bool result = GUILayout.Toggle(value, "  " + label, PanelTheme.Toggle);
         if (!string.IsNullOrEmpty(hint))
         {
             Hint(hint);
         }
 
-        return num;
+        return result;
     }
 
     public static float SliderRow(string label, float value, float min, float max, string format = "0.##", float labelWidth = 108f, float valueWidth = 52f)
     {
-        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.BeginHorizontal();
         GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
         float result = GUILayout.HorizontalSlider(value, min, max, PanelTheme.SliderTrack, PanelTheme.SliderThumb, GUILayout.Height(18f));
         // The value is formatted with the invariant culture, so the decimal mark is always '.'.
@@ -651,7 +650,7 @@ internal static class PanelWidgets
 
     public static float NumberRow(string label, float value, float step, float min, float max, string format = "0", float labelWidth = 108f, float valueWidth = 56f)
     {
-        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.BeginHorizontal();
         GUILayout.Label(label, PanelTheme.Sub, GUILayout.Width(labelWidth));
         if (GUILayout.Button("－", PanelTheme.Mini, GUILayout.Width(26f), GUILayout.Height(18f)))
         {
@@ -677,11 +676,11 @@ internal static class PanelWidgets
         // Returns -1 when no chip was clicked during this event, not the current selection, so the
         // caller keeps its own state. A selected index outside the labels highlights nothing.
         int result = -1;
-        GUILayout.BeginHorizontal(Array.Empty<GUILayoutOption>());
+        GUILayout.BeginHorizontal();
         for (int i = 0; i < labels.Length; i++)
         {
-            bool flag = selected == i;
-            if (GUILayout.Button(labels[i], flag ? PanelTheme.ChipOn : PanelTheme.Chip, GUILayout.Width(width), GUILayout.Height(20f)))
+            bool isSelected = selected == i;
+            if (GUILayout.Button(labels[i], isSelected ? PanelTheme.ChipOn : PanelTheme.Chip, GUILayout.Width(width), GUILayout.Height(20f)))
             {
                 result = i;
             }
@@ -712,7 +711,7 @@ internal static class Patch_AddStatus
                 return true;
             }
 
-            if ((Object)__instance.character == (Object)null || !__instance.character.IsLocal)
+            if (__instance.character == null || !__instance.character.IsLocal)
             {
                 return true;
             }
@@ -733,7 +732,7 @@ internal static class Patch_AddStatus
         catch (Exception ex)
         {
             // After an exception the original still runs.
-            Plugin.Log.LogWarning((object)("[状态检测] 异常: " + ex.Message));
+            Plugin.Log.LogWarning("[状态检测] 异常: " + ex.Message);
         }
 
         return true;
@@ -773,8 +772,8 @@ internal static class Patch_PushToTalk
             return true;
         }
 
-        Character componentInParent = __instance.GetComponentInParent<Character>();
-        if ((Object)componentInParent == (Object)null || !componentInParent.IsLocal)
+        Character character = __instance.GetComponentInParent<Character>();
+        if (character == null || !character.IsLocal)
         {
             return true;
         }
@@ -788,7 +787,7 @@ internal static class Patch_PushToTalk
         }
 
         Recorder recorder = _recorderField?.GetValue(__instance) as Recorder;
-        if ((Object)recorder != (Object)null)
+        if (recorder != null)
         {
             recorder.TransmitEnabled = true;
         }
