@@ -106,55 +106,55 @@ internal sealed class PanelHost : MonoBehaviour
 
 internal static class PanelTheme
 {
-    public static readonly Color ColWindow = Hex(1382172, 0.97f);
+    public static readonly Color ColWindow = Hex(0x15171C, 0.97f);
 
-    public static readonly Color ColWindowEdge = Hex(3817552);
+    public static readonly Color ColWindowEdge = Hex(0x3A4050);
 
-    public static readonly Color ColTitleBar = Hex(2172206);
+    public static readonly Color ColTitleBar = Hex(0x21252E);
 
-    public static readonly Color ColNavBg = Hex(1711396, 0.9f);
+    public static readonly Color ColNavBg = Hex(0x1A1D24, 0.9f);
 
-    public static readonly Color ColCard = Hex(1974826, 0.92f);
+    public static readonly Color ColCard = Hex(0x1E222A, 0.92f);
 
-    public static readonly Color ColCardEdge = Hex(3027775);
+    public static readonly Color ColCardEdge = Hex(0x2E333F);
 
-    public static readonly Color ColBtn = Hex(2567222);
+    public static readonly Color ColBtn = Hex(0x272C36);
 
-    public static readonly Color ColBtnHover = Hex(3357255);
+    public static readonly Color ColBtnHover = Hex(0x333A47);
 
-    public static readonly Color ColBtnActive = Hex(4278874);
+    public static readonly Color ColBtnActive = Hex(0x414A5A);
 
-    public static readonly Color ColBtnEdge = Hex(4015187);
+    public static readonly Color ColBtnEdge = Hex(0x3D4453);
 
-    public static readonly Color ColPrimary = Hex(12092971);
+    public static readonly Color ColPrimary = Hex(0xB8862B);
 
-    public static readonly Color ColPrimaryHover = Hex(14262835);
+    public static readonly Color ColPrimaryHover = Hex(0xD9A233);
 
-    public static readonly Color ColDanger = Hex(9321018);
+    public static readonly Color ColDanger = Hex(0x8E3A3A);
 
-    public static readonly Color ColDangerHover = Hex(11356489);
+    public static readonly Color ColDangerHover = Hex(0xAD4949);
 
-    public static readonly Color ColSelected = Hex(3095118);
+    public static readonly Color ColSelected = Hex(0x2F3A4E);
 
-    public static readonly Color ColSelectedEdge = Hex(5927065);
+    public static readonly Color ColSelectedEdge = Hex(0x5A7099);
 
-    public static readonly Color ColField = Hex(1053464);
+    public static readonly Color ColField = Hex(0x101318);
 
-    public static readonly Color ColFieldEdge = Hex(4344411);
+    public static readonly Color ColFieldEdge = Hex(0x424A5B);
 
-    public static readonly Color TxtMain = Hex(15264495);
+    public static readonly Color TxtMain = Hex(0xE8EAEF);
 
-    public static readonly Color TxtSub = Hex(10989243);
+    public static readonly Color TxtSub = Hex(0xA7AEBB);
 
-    public static readonly Color TxtWeak = Hex(7962766);
+    public static readonly Color TxtWeak = Hex(0x79808E);
 
-    public static readonly Color TxtAccent = Hex(16763213);
+    public static readonly Color TxtAccent = Hex(0xFFC94D);
 
-    public static readonly Color TxtOk = Hex(7657114);
+    public static readonly Color TxtOk = Hex(0x74D69A);
 
-    public static readonly Color TxtWarn = Hex(15902298);
+    public static readonly Color TxtWarn = Hex(0xF2A65A);
 
-    public static readonly Color TxtBad = Hex(15428459);
+    public static readonly Color TxtBad = Hex(0xEB6B6B);
 
     private static bool _built;
 
@@ -291,9 +291,9 @@ internal static class PanelTheme
         Card.padding = new RectOffset(10, 10, 8, 9);
         Card.margin = new RectOffset(0, 0, 3, 5);
         Button = Clickable(font, 12, ColBtn, ColBtnHover, ColBtnActive, TxtMain, Color.white, 6, 1, ColBtnEdge);
-        ButtonPrimary = Clickable(font, 12, ColPrimary, ColPrimaryHover, ColPrimaryHover, Hex(1774600), Color.white, 6, 0);
+        ButtonPrimary = Clickable(font, 12, ColPrimary, ColPrimaryHover, ColPrimaryHover, Hex(0x1B1408), Color.white, 6, 0);
         ButtonPrimary.fontStyle = FontStyle.Bold;
-        ButtonDanger = Clickable(font, 12, ColDanger, ColDangerHover, ColDangerHover, Hex(16771561), Color.white, 6, 0);
+        ButtonDanger = Clickable(font, 12, ColDanger, ColDangerHover, ColDangerHover, Hex(0xFFE9E9), Color.white, 6, 0);
         Mini = Clickable(font, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 5, 1, ColBtnEdge);
         Mini.padding = new RectOffset(4, 4, 0, 0);
         Chip = Clickable(font, 11, ColBtn, ColBtnHover, ColBtnActive, TxtSub, Color.white, 9, 1, ColBtnEdge);
@@ -301,7 +301,7 @@ internal static class PanelTheme
         ChipOn = Clickable(font, 11, ColSelected, ColSelected, ColSelected, TxtAccent, TxtAccent, 9, 1, ColSelectedEdge);
         ChipOn.fontStyle = FontStyle.Bold;
         ChipOn.padding = new RectOffset(6, 6, 2, 2);
-        Row = Clickable(font, 12, Hex(1777446, 0.55f), ColBtnHover, ColBtnActive, TxtMain, Color.white, 5, 0);
+        Row = Clickable(font, 12, Hex(0x1B1F26, 0.55f), ColBtnHover, ColBtnActive, TxtMain, Color.white, 5, 0);
         Row.alignment = TextAnchor.MiddleLeft;
         Row.padding = new RectOffset(8, 8, 0, 0);
         Row.margin = new RectOffset(0, 0, 1, 1);
@@ -335,7 +335,7 @@ internal static class PanelTheme
             Toggle.font = font;
         }
 
-        Divider = Solid(Hex(2896188), Hex(2896188), 0, 0);
+        Divider = Solid(Hex(0x2C313C), Hex(0x2C313C), 0, 0);
         Scroll = new GUIStyle(GUI.skin.scrollView)
         {
             padding = new RectOffset(0, 4, 0, 0)
@@ -348,13 +348,13 @@ internal static class PanelTheme
             wordWrap = false
         };
         OnVideoLabel.normal.textColor = TxtMain;
-        OnVideoLabel.normal.background = Nine(Hex(724241, 0.78f), Hex(724241, 0.78f), 5, 0);
+        OnVideoLabel.normal.background = Nine(Hex(0x0B0D11, 0.78f), Hex(0x0B0D11, 0.78f), 5, 0);
         if (font != null)
         {
             OnVideoLabel.font = font;
         }
 
-        Border = Solid(Hex(724241, 0.95f), Hex(724241, 0.95f), 2, 0);
+        Border = Solid(Hex(0x0B0D11, 0.95f), Hex(0x0B0D11, 0.95f), 2, 0);
         SliderTrack = new GUIStyle(GUI.skin.horizontalSlider);
         ApplyBg(SliderTrack, Nine(ColField, ColFieldEdge, 4, 1), 5);
         SliderTrack.fixedHeight = 12f;
