@@ -10,7 +10,7 @@ namespace MandrakeKing
     {
         protected override int WindowId { get { return 73110; } }
         protected override string Title { get { return L.T("曼德拉草之王", "Mandrake King"); } }
-        protected override string TitleNote { get { return "v2.0.1"; } }
+        protected override string TitleNote { get { return "v" + Plugin.Version; } }
         protected override float NavWidth { get { return 112f; } }
         protected override float DefaultWidth { get { return 720f; } }
         protected override float DefaultHeight { get { return 580f; } }
@@ -102,12 +102,12 @@ namespace MandrakeKing
             // ChipRow returns the clicked index or a negative value when nothing was clicked;
             // PrankMode is stored 1-based, so 1 is sound only and 2 is Saint Mandrake, hence the
             // minus one here and plus one below.
-            int labelEn = PanelWidgets.ChipRow(
+            int clicked = PanelWidgets.ChipRow(
                 new string[] { L.T("仅音效", "Sound only"), L.T("药圣曼德拉", "Saint Mandrake") },
                 Plugin.PrankMode.Value - 1);
-            if (labelEn >= 0)
+            if (clicked >= 0)
             {
-                Plugin.PrankMode.Value = labelEn + 1;
+                Plugin.PrankMode.Value = clicked + 1;
             }
             if (Plugin.PrankMode.Value == 2)
             {
@@ -221,13 +221,13 @@ namespace MandrakeKing
                 {
                     // Index into both the status name lookups and AutoTriggerStatusEnabled, which
                     // must hold at least StatusCount entries.
-                    int even = idx + col;
-                    string label = L.T(Plugin.GetStatusNameCn(even), Plugin.GetStatusNameEn(even));
-                    bool value = Plugin.AutoTriggerStatusEnabled[even].Value;
+                    int index = idx + col;
+                    string label = L.T(Plugin.GetStatusNameCn(index), Plugin.GetStatusNameEn(index));
+                    bool value = Plugin.AutoTriggerStatusEnabled[index].Value;
                     bool result = GUILayout.Toggle(value, " " + label, PanelTheme.Toggle, GUILayout.Width(158f));
                     if (result != value)
                     {
-                        Plugin.AutoTriggerStatusEnabled[even].Value = result;
+                        Plugin.AutoTriggerStatusEnabled[index].Value = result;
                     }
                 }
                 GUILayout.FlexibleSpace();

@@ -243,7 +243,7 @@ namespace MandrakeKing
             {
                 SetScale(_scale - ScaleStep);
             }
-            GUILayout.Label(PanelWidgets.Fmt(_scale, "0.0") + "x", PanelTheme.Sub, GUILayout.Width(TitleBarHeight));
+            GUILayout.Label(PanelWidgets.Fmt(_scale, "0.0") + "x", PanelTheme.Sub, GUILayout.Width(32f));
             if (GUILayout.Button("＋", PanelTheme.Mini, GUILayout.Width(24f), GUILayout.Height(18f)))
             {
                 SetScale(_scale + ScaleStep);
@@ -380,7 +380,7 @@ namespace MandrakeKing
             else
             {
                 _captureSetter?.Invoke(key);
-                Notify(L.T("已设置为 ", "Set to ") + key, MaxScale);
+                Notify(L.T("已设置为 ", "Set to ") + key);
             }
             CancelCapture();
             e.Use();
