@@ -6,11 +6,7 @@ using UnityEngine;
 
 namespace MandrakeKing
 {
-    /// <summary>
-    /// The GUID, name and version here repeat Id, Name and Version below and in PluginInfo;
-    /// attribute arguments must be constants, so all three places have to change together.
-    /// </summary>
-    [BepInPlugin("com.peak.mandrakeking", "曼德拉草之王", "2.0.1")]
+    [BepInPlugin(Id, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Id = "com.peak.mandrakeking";
@@ -277,9 +273,9 @@ namespace MandrakeKing
 
     internal static class PluginInfo
     {
-        public const string PLUGIN_GUID = "com.peak.mandrakeking";
-        public const string PLUGIN_NAME = "曼德拉草之王";
-        public const string PLUGIN_VERSION = "2.0.1";
+        public const string PLUGIN_GUID = Plugin.Id;
+        public const string PLUGIN_NAME = Plugin.Name;
+        public const string PLUGIN_VERSION = Plugin.Version;
 
         internal static void Log(string message) => MandrakeKing.Plugin.Log?.LogInfo(message);
     }
