@@ -272,15 +272,14 @@ namespace MandrakeKing
 
                 object best = null;
                 int bestScore = -1;
-                foreach (var o in allSfx)
+                foreach (var sfx in allSfx)
                 {
-                    var go = o as UnityEngine.Object;
-                    if (go == null) continue;
-                    var clipsArr = _sfxClipsField?.GetValue(go) as Array;
+                    if (sfx == null) continue;
+                    var clipsArr = _sfxClipsField?.GetValue(sfx) as Array;
                     if (clipsArr == null || clipsArr.Length == 0) continue;
 
                     // 检查 SFX 实例的名称
-                    int nameScore = ScoreClipName(go.name ?? "");
+                    int nameScore = ScoreClipName(sfx.name ?? "");
                     // 取 clips[0]
                     var candidate = clipsArr.GetValue(0);
                     if (candidate == null) continue;
